@@ -57,8 +57,8 @@ namespace RemoteStorage
 
         private void OnDestroy()
         {
-            // UnpatchSelf removes only patches registered under this plugin's Guid.
-            try { if (_harmony != null) _harmony.UnpatchSelf(); } catch { }
+            // UnpatchAll(Guid) removes only patches registered under this plugin's Guid.
+            try { if (_harmony != null) _harmony.UnpatchAll(Guid); } catch { }
             try { UiBlocker.Dispose(); } catch { }
             Log.Info("RemoteStorage 已卸载。");
         }

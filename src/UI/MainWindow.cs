@@ -548,8 +548,8 @@ namespace RemoteStorage.UI
 
             float iconPad = Mathf.Max(2f, cell * 0.0833f);
             UiKit.DrawStorageIcon(new Rect(r.x + iconPad, r.y + iconPad, r.width - iconPad * 2f, r.height - iconPad * 2f), box);
-            if (box != null && box.ShowCount && box.TotalCount > 0)
-                DrawCount(r, box.TotalCount);
+            if (box != null && box.ShowCount && st.AdjustedTotal(box) > 0)
+                DrawCount(r, st.AdjustedTotal(box));
             // The selection is matched by Key, so a different instance with the same Key also
             // shows as selected.
             if (box != null && st.Selected != null && st.Selected.Key == box.Key)
