@@ -60,28 +60,18 @@ namespace UnityEngine
 
         public string name = "";
         public HideFlags hideFlags;
-        internal bool destroyed;
 
         public Object()
         {
-            lock (Live) Live.Add(this);
+            Live.Add(this);
         }
 
         internal static T[] LiveOfType<T>() where T : Object
         {
             var found = new List<T>();
-            lock (Live)
-            {
-                foreach (Object o in Live)
-                    if (o is T t && !o.destroyed) found.Add(t);
-            }
+            foreach (Object o in Live)
+                if (o is T t) found.Add(t);
             return found.ToArray();
-        }
-
-        private void Forget()
-        {
-            destroyed = true;
-            lock (Live) Live.Remove(this);
         }
 
         public static void DontDestroyOnLoad(Object o)
@@ -89,34 +79,17 @@ namespace UnityEngine
             // There are no scene loads here, so every object already survives them.
         }
 
+        // Destroys a GameObject at once: its components' OnDestroy, then its children.
         public static void Destroy(Object o)
         {
-            // Marked first, so a Destroy reached again from an OnDestroy is a no-op.
-            if (o == null || o.destroyed) return;
-            o.destroyed = true;
-            if (o is GameObject go)
-            {
-                foreach (Component c in go.components.ToArray()) Messages.Send(c, "OnDestroy");
-                foreach (Transform child in go.transform)
-                {
-                    if (child.gameObject != null) Destroy(child.gameObject);
-                    else Destroy(child);
-                }
-                go.transform.Detach();
-                foreach (Component c in go.components) c.Forget();
-                go.components.Clear();
-            }
-            else if (o is Component comp)
-            {
-                if (comp is Transform t && t.gameObject != null && t.gameObject.transform == t)
-                {
-                    o.destroyed = false;
-                    throw new InvalidOperationException("A GameObject's Transform cannot be destroyed; destroy the GameObject.");
-                }
-                Messages.Send(comp, "OnDestroy");
-                if (comp.gameObject != null) comp.gameObject.components.Remove(comp);
-            }
-            o.Forget();
+            GameObject go = o as GameObject;
+            if (go == null) return;
+            foreach (Component c in go.components.ToArray()) Messages.Send(c, "OnDestroy");
+            foreach (Transform child in go.transform) Destroy(child.gameObject);
+            go.transform.Detach();
+            foreach (Component c in go.components) Live.Remove(c);
+            go.components.Clear();
+            Live.Remove(go);
         }
     }
 
@@ -304,11 +277,6 @@ namespace UnityEngine
         {
             return p.x >= x && p.x < xMax && p.y >= y && p.y < yMax;
         }
-
-        public override string ToString()
-        {
-            return FormattableString.Invariant($"(x:{x:0.##}, y:{y:0.##}, width:{width:0.##}, height:{height:0.##})");
-        }
     }
 
     public struct Color
@@ -430,7 +398,6 @@ namespace UnityEngine
 
         public Texture2D(int width, int height, TextureFormat format, bool mipChain)
         {
-            if (width < 0 || height < 0) throw new ArgumentException("Texture size cannot be negative.");
             this.width = width;
             this.height = height;
             _pixels = new Color32[width * height];
@@ -438,14 +405,11 @@ namespace UnityEngine
 
         public void SetPixel(int x, int y, Color c)
         {
-            if (x < 0 || y < 0 || x >= width || y >= height) return;
             _pixels[y * width + x] = new Color32(ToByte(c.r), ToByte(c.g), ToByte(c.b), ToByte(c.a));
         }
 
         public void SetPixels32(Color32[] colors)
         {
-            if (colors == null || colors.Length != _pixels.Length)
-                throw new ArgumentException("SetPixels32 needs exactly width * height colours.");
             Array.Copy(colors, _pixels, colors.Length);
         }
 
@@ -471,8 +435,7 @@ namespace UnityEngine
         // character.
         public static Font CreateDynamicFontFromOSFont(string[] names, int size)
         {
-            string first = names != null && names.Length > 0 ? names[0] : "";
-            return new Font { name = first, _hasEveryCharacter = true };
+            return new Font { name = names[0], _hasEveryCharacter = true };
         }
 
         public bool HasCharacter(char c) => _hasEveryCharacter;

@@ -24,19 +24,9 @@ namespace UnityEngine
 
     public class GUIStyle
     {
-        private GUIStyleState _normal = new GUIStyleState(), _hover = new GUIStyleState(), _active = new GUIStyleState();
-        private GUIStyleState _focused = new GUIStyleState(), _onNormal = new GUIStyleState();
-        private RectOffset _border = new RectOffset(), _padding = new RectOffset(), _margin = new RectOffset();
-
-        // Assigning null gives a fresh empty value, so these are never null.
-        public GUIStyleState normal { get => _normal; set => _normal = value ?? new GUIStyleState(); }
-        public GUIStyleState hover { get => _hover; set => _hover = value ?? new GUIStyleState(); }
-        public GUIStyleState active { get => _active; set => _active = value ?? new GUIStyleState(); }
-        public GUIStyleState focused { get => _focused; set => _focused = value ?? new GUIStyleState(); }
-        public GUIStyleState onNormal { get => _onNormal; set => _onNormal = value ?? new GUIStyleState(); }
-        public RectOffset border { get => _border; set => _border = value ?? new RectOffset(); }
-        public RectOffset padding { get => _padding; set => _padding = value ?? new RectOffset(); }
-        public RectOffset margin { get => _margin; set => _margin = value ?? new RectOffset(); }
+        public GUIStyleState normal = new GUIStyleState(), hover = new GUIStyleState(), active = new GUIStyleState();
+        public GUIStyleState focused = new GUIStyleState(), onNormal = new GUIStyleState();
+        public RectOffset border = new RectOffset(), padding = new RectOffset(), margin = new RectOffset();
 
         public Font font;
         public int fontSize;
@@ -53,7 +43,6 @@ namespace UnityEngine
 
         public GUIStyle(GUIStyle other)
         {
-            if (other == null) return;
             normal = Copy(other.normal);
             hover = Copy(other.hover);
             active = Copy(other.active);
@@ -78,8 +67,7 @@ namespace UnityEngine
         // No text layout: one line per '\n'-separated part, whatever the width.
         public float CalcHeight(GUIContent content, float width)
         {
-            string text = content != null && content.text != null ? content.text : "";
-            int lines = text.Split('\n').Length;
+            int lines = content.text.Split('\n').Length;
             float lineHeight = (fontSize > 0 ? fontSize : 12) + 4;
             return lines * lineHeight + padding.top + padding.bottom;
         }
@@ -141,7 +129,6 @@ namespace UnityEngine
         {
             public float ox, oy;
             public Rect clip;
-            public bool scrollView;
         }
 
         private static readonly List<Frame> Stack = new List<Frame>();
@@ -187,7 +174,7 @@ namespace UnityEngine
 
         public static void EndGroup()
         {
-            Pop(false);
+            Pop();
         }
 
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect,
@@ -206,23 +193,18 @@ namespace UnityEngine
             {
                 ox = top.ox + position.x - scrollPosition.x,
                 oy = top.oy + position.y - scrollPosition.y,
-                clip = clip,
-                scrollView = true
+                clip = clip
             });
             return scrollPosition;
         }
 
         public static void EndScrollView()
         {
-            Pop(true);
+            Pop();
         }
 
-        private static void Pop(bool scrollView)
+        private static void Pop()
         {
-            if (Stack.Count == 0 || Stack[Stack.Count - 1].scrollView != scrollView)
-                throw new InvalidOperationException(scrollView
-                    ? "EndScrollView without a matching BeginScrollView."
-                    : "EndGroup without a matching BeginGroup.");
             Stack.RemoveAt(Stack.Count - 1);
         }
 
@@ -234,7 +216,7 @@ namespace UnityEngine
         // Clicks on the left-button press (Unity waits for the release; this is enough here).
         public static bool Button(Rect position, GUIContent content, GUIStyle style)
         {
-            Record(position, content != null ? content.text : null);
+            Record(position, content.text);
             Event ev = Event.current;
             if (ev == null || ev.type != EventType.MouseDown || ev.button != 0) return false;
             Frame top = Top();
@@ -246,7 +228,7 @@ namespace UnityEngine
 
         public static void Box(Rect position, GUIContent content, GUIStyle style)
         {
-            Record(position, content != null ? content.text : null);
+            Record(position, content.text);
         }
 
         public static void Label(Rect position, string text, GUIStyle style)

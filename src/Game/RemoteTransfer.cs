@@ -106,8 +106,8 @@ namespace RemoteStorage.Game
                 // 装不下的余数退回源箱。
                 int rem = tookAll - acc;
                 int incBack;
-                // The part the package refused goes back to the source with inc 0.
-                source.AddItem(itemId, rem, 0, out incBack, false);
+                // The part the package refused goes back to the source with the inc it did not take.
+                source.AddItem(itemId, rem, inc, out incBack, false);
                 tookAll = acc;
             }
 

@@ -62,6 +62,8 @@ bag 6 1002x100 1101x100";
             UIRoot.instance.uiGame.ShutAllFunctionWindow();
             Host.Run("unload");
             Localization.isZHCN = false;
+            // A minute passes before the next test: status messages and click guards run out.
+            Time.realtimeSinceStartup += 60f;
             Console.SetOut(_console);
             Directory.SetCurrentDirectory(Path.GetTempPath());
             Directory.Delete(Folder, true);
@@ -77,6 +79,12 @@ bag 6 1002x100 1101x100";
         protected void Open(string world = World)
         {
             Run(world + "\nload\nkey F9");
+        }
+
+        protected void WriteConfig(string text)
+        {
+            Directory.CreateDirectory(Path.Combine(Folder, "BepInEx", "config"));
+            File.WriteAllText(Path.Combine(Folder, "BepInEx", "config", Plugin.Guid + ".cfg"), text + "\n");
         }
 
         protected string ConfigText
