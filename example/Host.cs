@@ -73,7 +73,10 @@ namespace RemoteStorage.Example
                 case "trash": GameMain.data.trashSystem.AddTrash(Int(t[2]), Int(t[3]), 0, 0, Int(t[1])); break;
                 case "bag": GameMain.mainPlayer.package = Fill(new StorageComponent(Int(t[1])), t.Skip(2)); break;
                 case "load": _loader = new GameObject("BepInEx_Manager"); _loader.AddComponent<Plugin>(); break;
-                case "key": Frame((KeyCode)Enum.Parse(typeof(KeyCode), t[1]), Ev(EventType.KeyDown, _mouse, (KeyCode)Enum.Parse(typeof(KeyCode), t[1]))); break;
+                case "key":
+                    KeyCode key = (KeyCode)Enum.Parse(typeof(KeyCode), t[1]);
+                    Frame(key, Ev(EventType.KeyDown, _mouse, key));
+                    break;
                 case "click": Frame(At(t, 1), Ev(EventType.MouseDown, At(t, 1)), Ev(EventType.MouseUp, At(t, 1))); break;
                 case "drag": Frame(At(t, 1), Ev(EventType.MouseDown, At(t, 1)), Ev(EventType.MouseDrag, At(t, 3)), Ev(EventType.MouseUp, At(t, 3))); break;
                 case "move": Frame(At(t, 1)); break;
@@ -147,8 +150,7 @@ namespace RemoteStorage.Example
         public void Frame(KeyCode key, params Event[] events)
         {
             Time.realtimeSinceStartup += FrameTime;
-            Input.keysDown.Clear();
-            Input.keysHeld.Clear();
+            // The keys of the last frame were let go at its end.
             if (key != KeyCode.None)
             {
                 Input.keysDown.Add(key);

@@ -141,18 +141,12 @@ namespace UnityEngine
 
     public class Component : Object
     {
-        private Transform _ownTransform;
-
         public GameObject gameObject { get; internal set; }
 
+        // Every component here is made on a GameObject (AddComponent).
         public Transform transform
         {
-            get
-            {
-                if (this is Transform self) return self;
-                if (gameObject != null) return gameObject.transform;
-                return _ownTransform ??= new Transform();
-            }
+            get { return gameObject.transform; }
         }
     }
 

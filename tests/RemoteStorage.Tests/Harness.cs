@@ -100,14 +100,17 @@ bag 6 1002x100 1101x100";
         /// <summary>Clicks the middle of the last drawn text that equals the given one.</summary>
         protected void Click(string text)
         {
-            Rect r = Host.Drawn.Last(d => d.Key == text).Value;
-            Host.Run(FormattableString.Invariant($"click {r.x + r.width / 2} {r.y + r.height / 2}"));
+            ClickMiddle(Host.Drawn.Last(d => d.Key == text).Value);
         }
 
         /// <summary>Clicks the grid cell at that index (its icon is drawn as "?").</summary>
         protected void ClickCell(int index)
         {
-            Rect r = Host.Drawn.Where(d => d.Key == "?").ElementAt(index).Value;
+            ClickMiddle(Host.Drawn.Where(d => d.Key == "?").ElementAt(index).Value);
+        }
+
+        private void ClickMiddle(Rect r)
+        {
             Host.Run(FormattableString.Invariant($"click {r.x + r.width / 2} {r.y + r.height / 2}"));
         }
 
