@@ -511,6 +511,8 @@ namespace RemoteStorage
                         box.MatchTypes = box.Items.Count;
                         box.MatchCount = box.TotalCount;
                         Filtered.Add(box);
+                        MatchedTypes += box.MatchTypes;
+                        cnt += box.TotalCount;
                         continue;
                     }
 

@@ -340,6 +340,7 @@ namespace RemoteStorage.UI
             else if (ev.type == EventType.MouseUp || ev.rawType == EventType.MouseUp)
             {
                 _dragging = false;
+                st.SaveWindowPosition();
             }
         }
 

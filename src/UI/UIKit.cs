@@ -400,13 +400,14 @@ namespace RemoteStorage.UI
             if (tex == null || tex.width <= 0 || tex.height <= 0) return false;
             // A degenerate textureRect falls back to the whole texture.
             if (tr.width <= 0.5f || tr.height <= 0.5f) tr = new Rect(0, 0, tex.width, tex.height);
-            // The image is letterboxed to keep its aspect ratio. Ratios within 2% of square fill
-            // the rect. For example, a 128x64 region in a 40x40 rect gives aspect 2, a height of
-            // 20 and a 10-pixel top offset.
+            // The image is letterboxed to keep its aspect ratio. Ratios within 2% of the rect's own
+            // fill the rect. For example, a 128x64 region in a 40x40 rect gives aspect 2, a height
+            // of 20 and a 10-pixel top offset.
             float aspect = tr.width / tr.height;
+            float rectAspect = rect.width / rect.height;
             Rect dst = rect;
-            if (aspect > 1.02f) { dst.height = rect.width / aspect; dst.y = rect.y + (rect.height - dst.height) * 0.5f; }
-            else if (aspect < 0.98f) { dst.width = rect.height * aspect; dst.x = rect.x + (rect.width - dst.width) * 0.5f; }
+            if (aspect > rectAspect * 1.02f) { dst.height = rect.width / aspect; dst.y = rect.y + (rect.height - dst.height) * 0.5f; }
+            else if (aspect < rectAspect * 0.98f) { dst.width = rect.height * aspect; dst.x = rect.x + (rect.width - dst.width) * 0.5f; }
             // The UVs are normalized from the pixel rect, so a sprite packed in an atlas draws
             // only its own region.
             Rect uv = new Rect(tr.x / tex.width, tr.y / tex.height, tr.width / tex.width, tr.height / tex.height);
