@@ -81,15 +81,20 @@ bag 6 1002x100 1101x100";
             Run(world + "\nload\nkey F9");
         }
 
+        private string ConfigPath
+        {
+            get { return Path.Combine(Folder, "BepInEx", "config", Plugin.Guid + ".cfg"); }
+        }
+
         protected void WriteConfig(string text)
         {
-            Directory.CreateDirectory(Path.Combine(Folder, "BepInEx", "config"));
-            File.WriteAllText(Path.Combine(Folder, "BepInEx", "config", Plugin.Guid + ".cfg"), text + "\n");
+            Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath));
+            File.WriteAllText(ConfigPath, text + "\n");
         }
 
         protected string ConfigText
         {
-            get { return File.ReadAllText(Path.Combine(Folder, "BepInEx", "config", Plugin.Guid + ".cfg")); }
+            get { return File.ReadAllText(ConfigPath); }
         }
 
         protected string[] Texts
