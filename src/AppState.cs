@@ -27,7 +27,7 @@ namespace RemoteStorage
         public Vector2 BoxItemScroll;
         public Vector2 InventoryScroll;
 
-        public float X = -1f, Y = -1f, W = 798f, H = 580f;
+        public float X = -1f, Y = -1f, W = ModConfig.DefaultWindowW, H = ModConfig.DefaultWindowH;
         public float Scale = 1f;
 
         public List<PlanetGroup> Groups = new List<PlanetGroup>();
@@ -102,11 +102,11 @@ namespace RemoteStorage
                 ShowAllPlanets = ModConfig.ShowAllPlanets == null || ModConfig.ShowAllPlanets.Value;
                 X = ModConfig.WindowX != null ? ModConfig.WindowX.Value : -1f;
                 Y = ModConfig.WindowY != null ? ModConfig.WindowY.Value : -1f;
-                float w = ModConfig.WindowW != null ? ModConfig.WindowW.Value : 798f;
-                float h = ModConfig.WindowH != null ? ModConfig.WindowH.Value : 580f;
+                float w = ModConfig.WindowW != null ? ModConfig.WindowW.Value : ModConfig.DefaultWindowW;
+                float h = ModConfig.WindowH != null ? ModConfig.WindowH.Value : ModConfig.DefaultWindowH;
                 // A width or height of 0 or less falls back to the default size of 798 x 580.
-                W = w > 0 ? w : 798f;
-                H = h > 0 ? h : 580f;
+                W = w > 0 ? w : ModConfig.DefaultWindowW;
+                H = h > 0 ? h : ModConfig.DefaultWindowH;
                 // -1 marks an unset position. The window counts as placed only when both X and Y
                 // are non-negative.
                 PositionInitialized = X >= 0f && Y >= 0f;
@@ -560,7 +560,7 @@ namespace RemoteStorage
                 // A category outside 0..3 is filed under category 2.
                 if (c < 0 || c >= Categories.Length)
                 {
-                    c = 2;
+                    c = StorageInfo.CatMixed;
                 }
                 Categories[c].Add(box);
             }
@@ -577,14 +577,14 @@ namespace RemoteStorage
             // same tab even if its index shifts when tab 3 appears or disappears.
             int keep = Tab;
             Tabs.Clear();
-            Tabs.Add(0);
-            Tabs.Add(1);
-            Tabs.Add(2);
+            Tabs.Add(StorageInfo.CatBuilding);
+            Tabs.Add(StorageInfo.CatMaterial);
+            Tabs.Add(StorageInfo.CatMixed);
             // Category 3 only gets a tab when it holds boxes. Categories 0 to 2 and both drop tabs
             // are always present.
-            if (Categories[3].Count > 0)
+            if (Categories[StorageInfo.CatEmpty].Count > 0)
             {
-                Tabs.Add(3);
+                Tabs.Add(StorageInfo.CatEmpty);
             }
             Tabs.Add(TabDropsBuilding);
             Tabs.Add(TabDropsMaterial);
@@ -640,7 +640,7 @@ namespace RemoteStorage
             int best = 0;
             int bestCount = 0;
             // Strict > means a tie goes to the lower category.
-            for (int c = 0; c <= 2; c++)
+            for (int c = StorageInfo.CatBuilding; c <= StorageInfo.CatMixed; c++)
             {
                 int n = Categories[c].Count;
                 if (n > bestCount)
@@ -653,9 +653,9 @@ namespace RemoteStorage
             {
                 return best;
             }
-            if (Categories[3].Count > 0)
+            if (Categories[StorageInfo.CatEmpty].Count > 0)
             {
-                return 3;
+                return StorageInfo.CatEmpty;
             }
             if (Drops.Building.Count > 0)
             {

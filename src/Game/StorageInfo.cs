@@ -41,7 +41,7 @@ namespace RemoteStorage.Game
         public int MatchCount;
         public int DistinctCount;          // 该箱子里不同物品种类数
         // 单种物品箱按 IsBuilding 定建筑/材料，ShowCount=TotalCount>0；空箱 CatEmpty；多种物品为 CatMixed。
-        public int Category = 2;
+        public int Category = CatMixed;
         // 排序键 = 代表物品（单种物品或最多的那种）的 GridIndex。
         public int SortOrder = int.MaxValue;
 

@@ -449,8 +449,7 @@ namespace RemoteStorage.UI
                 bool on = st.TabIndex == i;
                 if (GUI.Button(new Rect(x, y, w, 22f), TabLabel(st.Tabs[i]), on ? _tabOn : _tab))
                     st.SelectTab(i);
-                // This step uses 6 literally and must stay equal to gap.
-                x += w + 6f;
+                x += w + gap;
             }
             if (st.IsDropTab && GUI.Button(new Rect(area.xMax - w, y, w, 22f), Locale.T("全部拿取", "Take all"), _tabOn))
                 st.Drops.TakeAll(st.IsBuildingDropTab, st.ScopePlanetId);
@@ -463,12 +462,12 @@ namespace RemoteStorage.UI
         {
             switch (tab)
             {
-                case 0: return Locale.T("建筑", "Buildings");
-                case 1: return Locale.T("原材料", "Materials");
-                case 2: return Locale.T("混合", "Mixed");
-                case 3: return Locale.T("空箱", "Empty");
-                case 10: return Locale.T("建筑掉落", "Bldg drops");
-                case 11: return Locale.T("材料掉落", "Mat drops");
+                case StorageInfo.CatBuilding: return Locale.T("建筑", "Buildings");
+                case StorageInfo.CatMaterial: return Locale.T("原材料", "Materials");
+                case StorageInfo.CatMixed: return Locale.T("混合", "Mixed");
+                case StorageInfo.CatEmpty: return Locale.T("空箱", "Empty");
+                case AppState.TabDropsBuilding: return Locale.T("建筑掉落", "Bldg drops");
+                case AppState.TabDropsMaterial: return Locale.T("材料掉落", "Mat drops");
                 default: return "?";
             }
         }
@@ -501,7 +500,7 @@ namespace RemoteStorage.UI
             int visibleRows = layout.VisibleRows;
             // This rounds up. Example: 25 boxes gives 3 rows.
             int rows = (total + Cols - 1) / Cols;
-            float contentH = Mathf.Max(view.height, rows * pitch - 4f);
+            float contentH = Mathf.Max(view.height, rows * pitch - PanelLayout.Gap);
             float maxScroll = Mathf.Max(0f, contentH - view.height);
             // The scroll is clamped before BeginScrollView, because the list or the view height
             // can shrink between frames.
@@ -576,7 +575,7 @@ namespace RemoteStorage.UI
             float cell = layout.Cell;
             int visibleRows = layout.VisibleRows;
             int rows = (list.Count + Cols - 1) / Cols;
-            float contentH = Mathf.Max(view.height, rows * pitch - 4f);
+            float contentH = Mathf.Max(view.height, rows * pitch - PanelLayout.Gap);
             float maxScroll = Mathf.Max(0f, contentH - view.height);
             if (drops.Scroll.y > maxScroll) drops.Scroll.y = maxScroll;
             if (drops.Scroll.y < 0f) drops.Scroll.y = 0f;

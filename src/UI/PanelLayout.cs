@@ -77,7 +77,7 @@ namespace RemoteStorage.UI
             m.Cell = Mathf.Max(8f, m.Pitch - Gap);
             // 网格区高度 = H - TopBar(24) - TabH(28) - BottomReserve，
             // 不再为第二区切出任何空间；网格直接吃满剩余高度直到窗口底部。
-            m.ViewHeight = Mathf.Max(40f, h - 52f - BottomReserve);
+            m.ViewHeight = Mathf.Max(40f, h - (TopBar + TabH) - BottomReserve);
             // 网格高 = VisibleRows * Pitch - Gap <= ViewHeight  ⇒  VisibleRows = floor((ViewHeight + Gap) / Pitch)，
             // 保证可见盒子里不含半截行（至少 1，防极小窗口除零）。
             m.VisibleRows = m.Pitch < 1f ? 1 : Mathf.Max(1, Mathf.FloorToInt((m.ViewHeight + Gap) / m.Pitch));
