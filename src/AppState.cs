@@ -333,8 +333,7 @@ namespace RemoteStorage
                     }
                 }
 
-                int scope = ScopePlanetId;
-                List<PlanetGroup> fresh = StorageScanner.Scan(old, scope);
+                List<PlanetGroup> fresh = StorageScanner.Scan(old, ScopePlanetId);
                 Groups = fresh;
                 LastScan = Time.realtimeSinceStartup;
                 LastStructureScan = LastScan;
@@ -885,11 +884,10 @@ namespace RemoteStorage
 
                 if (Carry.Count <= 0)
                 {
-                    // The name and the taken count are read before CancelCarry clears the hold.
+                    // The name is read before CancelCarry clears the hold.
                     string name = ItemDb.Name(Carry.ItemId);
-                    int t = result.Taken;
                     CancelCarry(true);
-                    SetStatus(Locale.T("放入 ", "Stored ") + name + " ×" + Locale.Exact(t), false);
+                    SetStatus(Locale.T("放入 ", "Stored ") + name + " ×" + Locale.Exact(result.Taken), false);
                 }
                 else
                 {

@@ -138,8 +138,7 @@ namespace RemoteStorage
                 if (!TrashAccess.Ready) { SetStatus(Locale.T("还没有载入存档，拿不了。", "No save is loaded."), true); return; }
                 if (!TrashAccess.CanTake) { SetStatus(Locale.T("角色已死亡，暂时不能拿取。", "You cannot take items right now."), true); return; }
 
-                int pid = planetId < 0 ? 0 : planetId;
-                var r = TrashAccess.Take(itemId, pid);
+                var r = TrashAccess.Take(itemId, planetId);
 
                 // A pickup notice is sent only when stacks were actually cleared, even if all of
                 // them went to the ground.
@@ -194,7 +193,6 @@ namespace RemoteStorage
                     return;
                 }
 
-                int pid = planetId < 0 ? 0 : planetId;
                 long added = 0, dropped = 0;
                 int kinds = 0, totalStacks = 0;
                 // With 8 kinds or fewer, NotifyPickup gets true for each kind; with 9 or more, it
@@ -202,7 +200,7 @@ namespace RemoteStorage
                 bool quietPickup = ids.Count <= 8;
                 for (int i = 0; i < ids.Count; i++)
                 {
-                    var r = TrashAccess.Take(ids[i], pid);
+                    var r = TrashAccess.Take(ids[i], planetId);
                     // Kinds that already have no stacks left are not counted in kinds or in the
                     // totals.
                     if (r.Stacks <= 0) continue;

@@ -176,10 +176,10 @@ namespace RemoteStorage.Game
             {
                 // The thousands digit decides the group. For example, 2105 / 1000 = 2 gives true
                 // and 1203 / 1000 = 1 gives false, while 0 or 3xxx falls back to CanBuild.
-                int cat = proto.GridIndex / 1000;
-                if (cat == 2)
+                int group = proto.GridIndex / 1000;
+                if (group == 2)
                     return true;
-                if (cat == 1)
+                if (group == 1)
                     return false;
                 return proto.CanBuild;
             }

@@ -81,40 +81,40 @@ namespace RemoteStorage.Game
                 return r;
             }
             // Example: want 500, available 120, capacity 270 gives 120.
-            long reqL = Math.Min(want, Math.Min(availBefore, capBefore));
-            if (reqL <= 0)
+            int req = Math.Min(want, Math.Min(availBefore, capBefore));
+            if (req <= 0)
             {
                 r.Status = TakeStatus.PackageFull;
                 return r;
             }
 
-            int num;
-            // The num from TakeItem is passed to AddItemStacked as its inc argument, so the taken
-            // items' inc moves with them.
-            int tookAll = source.TakeItem(itemId, (int)reqL, out num);
-            if (tookAll <= 0)
+            int takenInc;
+            // The inc from TakeItem is passed to AddItemStacked, so the taken items' inc moves
+            // with them.
+            int took = source.TakeItem(itemId, req, out takenInc);
+            if (took <= 0)
             {
                 r.AvailableAfter = source.GetItemCount(itemId);
                 r.Status = TakeStatus.NoSuchItem;
                 return r;
             }
 
-            int inc;
-            int acc = package.AddItemStacked(itemId, tookAll, num, out inc);
-            if (acc < tookAll)
+            int remainInc;
+            int acc = package.AddItemStacked(itemId, took, takenInc, out remainInc);
+            if (acc < took)
             {
                 // 装不下的余数退回源箱。
-                int rem = tookAll - acc;
+                int rem = took - acc;
                 int incBack;
                 // The part the package refused goes back to the source with the inc it did not take.
-                source.AddItem(itemId, rem, inc, out incBack, false);
-                tookAll = acc;
+                source.AddItem(itemId, rem, remainInc, out incBack, false);
+                took = acc;
             }
 
-            r.Taken = tookAll;
+            r.Taken = took;
             r.AvailableAfter = source.GetItemCount(itemId);
             // Taken counts only what the package accepted. It is Ok only if that is above zero.
-            r.Status = tookAll > 0 ? TakeStatus.Ok : TakeStatus.PackageFull;
+            r.Status = took > 0 ? TakeStatus.Ok : TakeStatus.PackageFull;
             return r;
         }
     }

@@ -218,10 +218,10 @@ namespace RemoteStorage.Game
             {
             }
 
-            bool ar = localPlanet != null && ReferenceEquals(a.Planet, localPlanet);
-            bool br = localPlanet != null && ReferenceEquals(b.Planet, localPlanet);
-            if (ar != br)
-                return ar ? -1 : 1;
+            bool aLocal = localPlanet != null && ReferenceEquals(a.Planet, localPlanet);
+            bool bLocal = localPlanet != null && ReferenceEquals(b.Planet, localPlanet);
+            if (aLocal != bLocal)
+                return aLocal ? -1 : 1;
             // A missing star or planet counts as index 0.
             int ai = a.Star != null ? a.Star.index : 0;
             int bi = b.Star != null ? b.Star.index : 0;

@@ -477,14 +477,14 @@ namespace RemoteStorage.UI
                 for (int x = 0; x < size; x++)
                 {
                     float px = x + 0.5f, py = y + 0.5f;
-                    float didx = Mathf.Abs(px - center), didy = Mathf.Abs(py - center);
+                    float dx = Mathf.Abs(px - center), dy = Mathf.Abs(py - center);
                     // dist is a signed distance to the outline. It is negative inside and positive
                     // outside, and is the larger of the distance to the square inset by 1 pixel
                     // and the distance to the 45-degree cut. 0.70710678 is 1/√2, which turns
                     // |dx|+|dy| into a true distance.
-                    float dratio = Mathf.Max(didx, didy) - (center - 1f);
-                    float ddiag = (didx + didy - cutSum) * 0.70710678f;
-                    float dist = Mathf.Max(dratio, ddiag);
+                    float dsquare = Mathf.Max(dx, dy) - (center - 1f);
+                    float ddiag = (dx + dy - cutSum) * 0.70710678f;
+                    float dist = Mathf.Max(dsquare, ddiag);
                     // Gives a 1-pixel antialiased rim: full coverage at dist -0.5 or below, none
                     // at +0.5 or above.
                     float cov = Mathf.Clamp01(0.5f - dist);
