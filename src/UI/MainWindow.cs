@@ -10,10 +10,10 @@ namespace RemoteStorage.UI
     /// </summary>
     public static class MainWindow
     {
-        private const int Cols = 12;
-        private const float Pad = 10f;
-        private const float TopBar = 24f;
-        private const float TabH = 28f;
+        private const int Cols = PanelLayout.Cols;
+        private const float Pad = PanelLayout.Pad;
+        private const float TopBar = PanelLayout.TopBar;
+        private const float TabH = PanelLayout.TabH;
         private const float GripSize = 18f;
 
         private static GUIStyle _frame, _hint, _count, _countShadow, _toast, _toastBad;
